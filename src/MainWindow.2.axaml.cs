@@ -13,9 +13,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using JalsaVio;
-using static System.Net.Mime.MediaTypeNames;
 using static JalsaVio.MainWindow;
-using SkiaSharp;
 using Avalonia.Platform;
 using System.Text.Json;
 

@@ -110,9 +110,9 @@ namespace JalsaVio
         private async void Menu_Execute_Click(int index)
         {
             // Indices below 60000 are rule entries from the config; 60000 and up are fixed menu
-            // actions. Rule entries always belong to bulk mode, so the view switches there. The
-            // flag is set before the context menu closes, and the switch is posted so it runs
-            // after the close finishes.
+            // actions. Outside bulk mode a rule entry loads in the standard page, so the view
+            // switches there. The flag is set before the context menu closes, and the switch is
+            // posted so it runs after the close finishes.
             if (MainSideMenu.SelectedItem != SideMenu_BulkMode && index < 60000)
             {
                 _isReturningFromContextMenu = true;
@@ -120,7 +120,7 @@ namespace JalsaVio
                 // 使用Post延迟执行切换
                 Dispatcher.UIThread.Post(() =>
                 {
-                    MainSideMenu.SelectedItem = SideMenu_BulkMode;
+                    MainSideMenu.SelectedItem = SideMenu_StandardMode;
                 });
             }
             // A disabled Automate button means a job is running. Only rule entries are ignored
@@ -185,7 +185,7 @@ namespace JalsaVio
                         // Domains are read on the UI thread because the bound collection belongs
                         // to it.
                         string[] _domain_text = await Dispatcher.UIThread.InvokeAsync(() =>
-                            (Domain_List.ItemsSource as ObservableCollection<Domain_>)!
+                            (Listbox_2.ItemsSource as ObservableCollection<Domain_>)!
                             .Select(d => d.Domain + "")
                             .ToArray());
 
@@ -196,7 +196,7 @@ namespace JalsaVio
                         }
 
                         Debug.WriteLine(_domain_text);
-                        Copy_Hosts(Listbox_1.SelectedItems.Cast<NetworkData>().FirstOrDefault().IP, _domain_text);
+                        await CopyHostsContentToClipboardAsync(Listbox_1.SelectedItems.Cast<NetworkData>().FirstOrDefault().IP, _domain_text);
                         break;
                     }
                     case 60005: //DNS解析
@@ -326,6 +326,7 @@ namespace JalsaVio
                                 // The joined text always splits into at least ten parts, so
                                 // indices 0 to 9 are present.
                                 string[] parts = _task_load_text.Split('|');
+                                (_currentRuleGroup, _currentRuleRaw) = (_task_id, _task_load_text);
                                 Debug.WriteLine(parts.Length);
                                 rules_.port = parts[6];
                                 if (parts.Length > 7)
@@ -473,6 +474,7 @@ namespace JalsaVio
                     string Read_Hosts_1 = await File.ReadAllTextAsync(filePath);
                     Hosts_editor_window.Text = Read_Hosts_1;
                     Hosts_editor_window.IsVisible = true;
+                    Hosts_editor_window.KeyDown -= Hosts_editor_window_KeyDown;
                     Hosts_editor_window.KeyDown += Hosts_editor_window_KeyDown;
                     Hosts_editor_window.Focus(); // 让用户输入框获取焦点
                 }

@@ -45,7 +45,7 @@ namespace JalsaVio
                     FontWeight = FontWeight.SemiBold,
                     FontSize = 14
                 };
-                title[!TextBlock.TextProperty] = new Binding("Name");
+                title[!TextBlock.TextProperty] = new Binding("Text");
                 // A dynamic resource keeps the title colour following SukiText when the theme
                 // changes at run time.
                 title[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SukiText");
@@ -62,7 +62,7 @@ namespace JalsaVio
 
         private IDataTemplate CreateIpCellTemplate()
         {
-            return CreateTextCellTemplate("Ip", FontWeight.Medium);
+            return CreateTextCellTemplate("IP", FontWeight.Medium);
         }
 
         private IDataTemplate CreateLocationCellTemplate()

@@ -286,7 +286,7 @@ public partial class MainWindow : SukiWindow
             Height = 64,
             Cursor = new Cursor(StandardCursorType.Hand)
         }, "AppLogo");
-        AppLogo.PointerPressed += AppLogo_Clicked;
+        AppLogo.PointerPressed += ToggleTheme;
         header.Children.Add(AppLogo);
 
         SidebarTitle = Register(scope, new TextBlock
@@ -512,7 +512,7 @@ public partial class MainWindow : SukiWindow
         SourceList = Register(scope, new ListBox
         {
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = CreateSourceItemTemplate()
+            ItemTemplate = CreateSourceListItemTemplate()
         }, "SourceList");
         SourceList.SelectionChanged += SourceList_SelectionChanged;
         RuleLibraryContainer.Children.Add(new GlassCard { Padding = new Thickness(0), Content = SourceList });
@@ -544,7 +544,7 @@ public partial class MainWindow : SukiWindow
         var ipLayout = new Grid();
         Grid.SetRow(ipLayout, 0);
 
-        // Grid rows come from "IpItems" on the DataContext. The columns are template columns built
+        // Grid rows come from "Items" on the DataContext. The columns are template columns built
         // by the Create*CellTemplate helpers, and their widths are split 3 : 2 : 1.6.
         Listbox_1 = Register(scope, new DataGrid
         {
@@ -558,7 +558,7 @@ public partial class MainWindow : SukiWindow
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden
         }, "Listbox_1");
-        Listbox_1.Bind(DataGrid.ItemsSourceProperty, new Binding("IpItems"));
+        Listbox_1.Bind(DataGrid.ItemsSourceProperty, new Binding("Items"));
         // Selection changes and double-taps on an IP row are both handled.
         Listbox_1.SelectionChanged += Listbox_1_SelectionChanged;
         Listbox_1.DoubleTapped += MainWindow_DoubleTapped;
@@ -578,7 +578,7 @@ public partial class MainWindow : SukiWindow
         {
             Header = "延迟(ms)",
             Width = new DataGridLength(1.6, DataGridLengthUnitType.Star),
-            CellTemplate = CreateDelayCellTemplate()
+            CellTemplate = CreateLatencyCellTemplate()
         });
         ipLayout.Children.Add(Listbox_1);
 
@@ -672,7 +672,7 @@ public partial class MainWindow : SukiWindow
         var domainCard = new GlassCard();
         Grid.SetColumn(domainCard, 1);
         var domainLayout = new Grid { RowDefinitions = new RowDefinitions("*") };
-        // The domain grid allows only single selection and takes its rows from "DomainItems" on
+        // The domain grid allows only single selection and takes its rows from "Domains" on
         // the DataContext.
         Listbox_2 = Register(scope, new DataGrid
         {
@@ -687,7 +687,7 @@ public partial class MainWindow : SukiWindow
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         }, "Listbox_2");
         Grid.SetRow(Listbox_2, 0);
-        Listbox_2.Bind(DataGrid.ItemsSourceProperty, new Binding("DomainItems"));
+        Listbox_2.Bind(DataGrid.ItemsSourceProperty, new Binding("Domains"));
         Listbox_2.Columns.Add(new DataGridTemplateColumn
         {
             Header = "域名",
@@ -764,7 +764,7 @@ public partial class MainWindow : SukiWindow
 
         SpeedTest_Button = Register(scope, CreateActionButton(80, 12), "SpeedTest_Button");
         SpeedTest_Button.Classes.Add("Flat");
-        SpeedTest_Button.Click += SpeedTest_Clicked;
+        SpeedTest_Button.Click += MainWindow_DoubleTapped;
         // The speed-test button starts hidden.
         SpeedTest_Button.IsVisible = false;
         SpeedTest_Text = CreateButtonLabel(scope, "SpeedTest_Text", "测速");
@@ -832,7 +832,7 @@ public partial class MainWindow : SukiWindow
         rootGrid.Children.Add(open_hosts);
 
         Edit_Hosts_Button = CreateHiddenButton(scope, "Edit_Hosts_Button", null);
-        Edit_Hosts_Button.Click += Open_Hosts;
+        Edit_Hosts_Button.Click += Hosts_Editor_Open_clk;
         rootGrid.Children.Add(Edit_Hosts_Button);
 
         Edit_hosts_Text = CreateHiddenText(scope, "Edit_hosts_Text", "编辑Hosts");

@@ -10,9 +10,6 @@ using static JalsaVio.Utils;
 namespace JalsaVio
 {
     using static Global_Definition;
-    using static Language;
-    using static Path_List;
-    using static Validation;
 
     public partial class MainWindow : SukiWindow
     {

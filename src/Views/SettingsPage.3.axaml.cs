@@ -11,8 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using SukiUI.Dialogs;
-using TalmeLix_Hosts_Editor.Services;
-using static TalmeLix_Hosts_Editor.Services.LanguageManager;
 using GlassCard = SukiUI.Controls.GlassCard;
 
 namespace JalsaVio.Views;
