@@ -138,6 +138,8 @@ namespace JalsaVio
 
         private void SearchBox_GotFocus(object? sender, GotFocusEventArgs e)
         {
+            // Focus given back by the program (a closing menu or dialog) leaves the list as it is.
+            if (e.NavigationMethod == NavigationMethod.Unspecified) return;
             ShowRuleLibrary();
         }
 

@@ -105,7 +105,7 @@ namespace JalsaVio
 
         private Task AfterLoadedAsync()
         {
-            search_list.Focus();
+            Search_Show_Clicked(null, null);
             return Task.CompletedTask;
         }
 

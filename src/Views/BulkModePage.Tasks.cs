@@ -195,9 +195,13 @@ public partial class BulkModePage : UserControl
         LoadGroupTasks(group);
     }
 
+    /// <summary>
+    /// Before the list opens, picks up group names saved since it was filled.
+    /// </summary>
     private void GroupComboBox_Header_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        GroupComboBox.IsDropDownOpen = true;
+        if (!AppSettings.GetAllRuleGroups().SequenceEqual((IEnumerable<string>)GroupComboBox.ItemsSource!))
+            RefreshGroups(GroupComboBox.SelectedItem as string ?? "Default");
     }
 
     private void GroupItem_PointerPressed(object? sender, PointerPressedEventArgs e)
@@ -225,7 +229,7 @@ public partial class BulkModePage : UserControl
         if ((VisualRoot as Control)?.DataContext is not MainWindowViewModel { DialogManager: var dialogs }) return;
         bool isZH = language_.language == "ZH";
         var nameBox = new TextBox { Watermark = isZH ? "分组名称" : "Group name", Width = 260 };
-        var okButton = new Button { Content = isZH ? "确定" : "OK", Classes = { "Accent" } };
+        var okButton = new Button { Content = isZH ? "确定" : "OK", Classes = { "Accent" }, IsDefault = true };
         var cancelButton = new Button { Content = isZH ? "取消" : "Cancel" };
         okButton.Click += (_, _) =>
         {
@@ -237,6 +241,7 @@ public partial class BulkModePage : UserControl
             dialogs.Dismiss();
         };
         cancelButton.Click += (_, _) => dialogs.Dismiss();
+        Dispatcher.UIThread.Post(() => nameBox.Focus());
         dialogs.Show(new StackPanel
         {
             Spacing = 12,
@@ -297,6 +302,8 @@ public partial class BulkModePage : UserControl
         {
             var progress = new Progress<BulkProcessService.ProgressInfo>(info =>
             {
+                // Reports can arrive after the task ended; they must not hide its result.
+                if (task.Status is "完成" or "失败" or "已取消") return;
                 task.Progress = info.Progress;
                 task.StatusDetails = info.StatusDetails;
             });
@@ -381,6 +388,8 @@ public partial class BulkModePage : UserControl
     // ==================== 搜索 ====================
     private void SearchBox_GotFocus(object? sender, GotFocusEventArgs e)
     {
+        // Focus given back by the program (a closing menu or dialog) leaves the list as it is.
+        if (e.NavigationMethod == NavigationMethod.Unspecified) return;
         RuleLibraryContainer.IsVisible = true;
         SourceList.ItemsSource = _searchItems.Where(s => s.Matches(SearchBox.Text)).ToList();
     }
