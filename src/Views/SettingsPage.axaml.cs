@@ -431,10 +431,8 @@ public partial class SettingsPage : UserControl
                     comboBox.IsDropDownOpen = true;
                 });
             }
-            else
-            {
-                comboBox.IsDropDownOpen = true;
-            }
+            // Elsewhere the ComboBox opens itself when the press is released; opening it here
+            // too made that release close it again.
         }
     }
 
