@@ -2,11 +2,20 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using System.Linq;
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using JalsaVio;
 using TalmeLix.Tests;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
 
@@ -26,8 +35,17 @@ public static class TestApp
         Environment.SetEnvironmentVariable("HOME", home);
     }
 
+    /// <summary>The desktop lifetime whose MainWindow owns the program's message boxes.</summary>
+    public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
+
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<DesktopApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>The program's App under a desktop lifetime, as the program runs it.</summary>
+    private class DesktopApp : App
+    {
+        public DesktopApp() => ApplicationLifetime = Lifetime;
+    }
 
     /// <summary>
     /// Runs the UI jobs until the condition holds, failing after the timeout.
@@ -42,4 +60,75 @@ public static class TestApp
             await Task.Delay(20);
         }
     }
+}
+
+/// <summary>
+/// Drives the program's real MainWindow: start, clicks on its buttons, its handlers as the window
+/// registers them, and its message boxes.
+/// </summary>
+public static class Ui
+{
+    private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    /// <summary>
+    /// A fresh settings file in English, then the window started as the program starts it, until
+    /// the rules have loaded and the standard page shows.
+    /// </summary>
+    public static async Task<MainWindow> Start()
+    {
+        Assert.True(File.Exists("/etc/ssl/certs/talmelix-ruleserver-ca.pem"), "run the tests inside stubs/with-stubs.sh");
+        AppSettings.DeleteConfigFile();
+        AppSettings.SaveLanguage("EN");
+        var window = new MainWindow();
+        TestApp.Lifetime.MainWindow = window;
+        window.Show();
+        await TestApp.WaitUntil(() => window.ContextMenu != null && window.RuleLibraryContainer.IsVisible);
+        return window;
+    }
+
+    /// <summary>A left-button press on the window, for the handlers of PointerPressed.</summary>
+    public static PointerPressedEventArgs Press(Window window) =>
+        new(window, new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), PointerType.Mouse, true), window, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None);
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static object? Call(object target, string method, params object?[] args) =>
+        target.GetType().GetMethod(method, Any)!.Invoke(target, args);
+
+    public static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, Any)!.GetValue(target)!;
+
+    public static MainWindowViewModel Model(MainWindow window) => Field<MainWindowViewModel>(window, "_viewModel");
+
+    /// <summary>Loads a rule as a pick in the rule library does.</summary>
+    public static void LoadRule(MainWindow window, int id) => Call(window, "Menu_Execute_Click", id);
+
+    public static void SelectIp(MainWindow window, string ip) =>
+        window.Listbox_1.SelectedItem = Model(window).Items.First(item => item.IP == ip);
+
+    public static async Task<CustomMessageBox> MessageBox(Window owner)
+    {
+        await TestApp.WaitUntil(() => owner.OwnedWindows.OfType<CustomMessageBox>().Any());
+        return owner.OwnedWindows.OfType<CustomMessageBox>().First();
+    }
+
+    public static string Text(CustomMessageBox box) => box.FindControl<TextBlock>("TxtMessage")!.Text!;
+
+    public static void Answer(CustomMessageBox box, string button) =>
+        Click(box.FindControl<StackPanel>("ButtonPanel")!.Children.OfType<Button>().First(b => (string?)b.Content == button));
+
+    public static async Task<string> Toast(MainWindow window)
+    {
+        await TestApp.WaitUntil(() => Model(window).ToastManager.Toasts.Any());
+        return Model(window).ToastManager.Toasts.Last().Content;
+    }
+
+    /// <summary>The text of the copyable dialog now shown.</summary>
+    public static async Task<string> DialogText(MainWindow window)
+    {
+        await TestApp.WaitUntil(() => Model(window).DialogManager.IsDialogOpen);
+        return Model(window).DialogManager.CurrentContent!.GetLogicalDescendants().OfType<TextBox>().First().Text!;
+    }
+
+    public static string Hosts() => File.ReadAllText("/etc/hosts");
 }
