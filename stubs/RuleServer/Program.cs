@@ -88,7 +88,9 @@ static class Program
     internal static Socket Bind(IPEndPoint ep, SocketType type, ProtocolType proto, int backlog = 512)
     {
         var s = new Socket(ep.AddressFamily, type, proto);
-        s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        // SO_REUSEADDR alone (SOL_SOCKET=1, SO_REUSEADDR=2): a restart may bind past TIME_WAIT, but a
+        // second server can't share the ports (.NET's ReuseAddress also sets SO_REUSEPORT on Linux).
+        s.SetRawSocketOption(1, 2, BitConverter.GetBytes(1));
         s.Bind(ep);
         if (type == SocketType.Stream) s.Listen(backlog);
         lock (keep) keep.Add(s);

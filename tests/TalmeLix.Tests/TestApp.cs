@@ -18,6 +18,7 @@ using TalmeLix.Tests;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TalmeLix.Tests;
 
@@ -106,10 +107,19 @@ public static class Ui
     public static void SelectIp(MainWindow window, string ip) =>
         window.Listbox_1.SelectedItem = Model(window).Items.First(item => item.IP == ip);
 
+    private static readonly System.Collections.Generic.List<CustomMessageBox> OpenBoxes = new();
+
+    static Ui()
+    {
+        Window.WindowOpenedEvent.AddClassHandler<CustomMessageBox>((box, _) => OpenBoxes.Add(box));
+        Window.WindowClosedEvent.AddClassHandler<CustomMessageBox>((box, _) => OpenBoxes.Remove(box));
+    }
+
+    /// <summary>The program's message box once it shows.</summary>
     public static async Task<CustomMessageBox> MessageBox(Window owner)
     {
-        await TestApp.WaitUntil(() => owner.OwnedWindows.OfType<CustomMessageBox>().Any());
-        return owner.OwnedWindows.OfType<CustomMessageBox>().First();
+        await TestApp.WaitUntil(() => OpenBoxes.Any());
+        return OpenBoxes.First();
     }
 
     public static string Text(CustomMessageBox box) => box.FindControl<TextBlock>("TxtMessage")!.Text!;
