@@ -48,6 +48,13 @@ public static class TestApp
         public DesktopApp() => ApplicationLifetime = Lifetime;
     }
 
+    public static async Task<T> WaitFor<T>(Func<T?> value) where T : class
+    {
+        T? found = null;
+        await WaitUntil(() => (found = value()) != null);
+        return found!;
+    }
+
     /// <summary>
     /// Runs the UI jobs until the condition holds, failing after the timeout.
     /// </summary>
@@ -115,6 +122,11 @@ public static class Ui
         Window.WindowClosedEvent.AddClassHandler<CustomMessageBox>((box, _) => OpenBoxes.Remove(box));
     }
 
+    /// <summary>An open message box that fits, or null.</summary>
+    public static CustomMessageBox? OpenBox(Func<CustomMessageBox, bool> fits) => OpenBoxes.FirstOrDefault(fits);
+
+    public static string Text(this CustomMessageBox box) => box.FindControl<TextBlock>("TxtMessage")!.Text!;
+
     /// <summary>The program's message box once it shows.</summary>
     public static async Task<CustomMessageBox> MessageBox(Window owner)
     {
@@ -122,7 +134,6 @@ public static class Ui
         return OpenBoxes.First();
     }
 
-    public static string Text(CustomMessageBox box) => box.FindControl<TextBlock>("TxtMessage")!.Text!;
 
     public static void Answer(CustomMessageBox box, string button) =>
         Click(box.FindControl<StackPanel>("ButtonPanel")!.Children.OfType<Button>().First(b => (string?)b.Content == button));
