@@ -85,6 +85,7 @@ public static class Ui
     public static async Task<MainWindow> Start()
     {
         Assert.True(File.Exists("/etc/ssl/certs/talmelix-ruleserver-ca.pem"), "run the tests inside stubs/with-stubs.sh");
+        foreach (var box in OpenBoxes.ToList()) box.Close();
         AppSettings.DeleteConfigFile();
         AppSettings.SaveLanguage("EN");
         var window = new MainWindow();
