@@ -20,14 +20,6 @@ public class HostsTests
 
     private static string[] HostsLines() => File.ReadAllLines("/etc/hosts").Where(l => l != "").ToArray();
 
-    /// <summary>/etc/hosts bind-mounted read-only until disposed (root ignores file modes).</summary>
-    private sealed class ReadOnlyHosts : IDisposable
-    {
-        public ReadOnlyHosts() => Run("mount --bind /etc/hosts /etc/hosts && mount -o remount,ro,bind /etc/hosts");
-        public void Dispose() => Run("umount /etc/hosts");
-        private static void Run(string command) => Process.Start("bash", new[] { "-c", command })!.WaitForExit();
-    }
-
     [AvaloniaFact]
     public async Task Apply_writes_the_selected_IP_for_each_domain()
     {

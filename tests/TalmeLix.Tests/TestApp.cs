@@ -154,3 +154,11 @@ public static class Ui
 
     public static string Hosts() => File.ReadAllText("/etc/hosts");
 }
+
+/// <summary>/etc/hosts bind-mounted read-only until disposed (root ignores file modes).</summary>
+public sealed class ReadOnlyHosts : IDisposable
+{
+    public ReadOnlyHosts() => Run("mount --bind /etc/hosts /etc/hosts && mount -o remount,ro,bind /etc/hosts");
+    public void Dispose() => Run("umount /etc/hosts");
+    private static void Run(string command) => System.Diagnostics.Process.Start("bash", new[] { "-c", command })!.WaitForExit();
+}
