@@ -1,7 +1,7 @@
 // RuleServer: a stand-in for the program's real rules, download and DNS servers, which can't be
 // had here. It serves on this machine only (loopback addresses):
-//   127.0.0.1:443 (TLS, any SNI) and :80  - rules.ini for any path; /dns-query is DNS-over-HTTPS JSON
-//   127.0.0.2..28 and ::1 :443 and :8443 (TLS), :80 - 8 MiB download for any GET (speed tests, TCP/TLS checks)
+//   127.0.0.1:443 (TLS, any SNI)          - rules.ini for any path; /dns-query is DNS-over-HTTPS JSON
+//   127.0.0.2..28 and ::1 :443 and :8443 (TLS) - 8 MiB download for any GET (speed tests, TCP/TLS checks)
 //   127.0.0.20    - always presents a certificate for "wrong.example" (TLS name check fails)
 //   127.0.0.29    - nothing (connection refused); 127.0.0.30 :443/:8443 - connects time out
 //   127.0.0.1:53  - DNS over UDP and TCP from dns.txt (see DnsServer.cs)
@@ -46,13 +46,11 @@ static class Program
         try
         {
             Listen(IPAddress.Loopback, 443, tls: true, download: false);
-            Listen(IPAddress.Loopback, 80, tls: false, download: false);
             for (int n = 2; n <= 28; n++)
             {
                 var ip = IPAddress.Parse($"127.0.0.{n}");
                 Listen(ip, 443, true, true);
                 Listen(ip, 8443, true, true);
-                Listen(ip, 80, false, true);
             }
             // ::1 is a rule IP in rules.ini: downloads there too, if this machine has IPv6 loopback.
             foreach (var port in new[] { 443, 8443 })
@@ -147,7 +145,7 @@ static class Program
             }
             var (method, target) = await ReadRequest(stream);
             if (method == null) return;
-            if (download) await SendDownload(stream, method, target);
+            if (download) await SendDownload(stream);
             else if (target.Split('?')[0] == "/dns-query") await Send(stream, 200, "application/dns-json", DnsServer.DohJson(target, dnsTablePath));
             else
             {
@@ -192,18 +190,14 @@ static class Program
         await s.FlushAsync();
     }
 
-    // The speed-test download: 8 MiB (or ?size=N bytes) of pseudo-random bytes, in 64 KiB chunks.
-    static async Task SendDownload(Stream s, string method, string target)
+    // The speed-test download: 8 MiB of pseudo-random bytes, in 64 KiB chunks.
+    static async Task SendDownload(Stream s)
     {
         long size = DownloadSize;
-        var q = target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : "";
-        foreach (var kv in q.Split('&'))
-            if (kv.StartsWith("size=") && long.TryParse(kv[5..], out var v) && v >= 0) size = v;
         lock (Chunk) if (Chunk[0] == 0 && Chunk[1] == 0) new Random(42).NextBytes(Chunk);
         var head = $"HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: {size}\r\nConnection: close\r\n\r\n";
         await s.WriteAsync(Encoding.ASCII.GetBytes(head));
-        if (method != "HEAD")
-            for (long left = size; left > 0; left -= Chunk.Length)
+        for (long left = size; left > 0; left -= Chunk.Length)
                 await s.WriteAsync(Chunk.AsMemory(0, (int)Math.Min(left, Chunk.Length)));
         await s.FlushAsync();
     }
