@@ -45,16 +45,16 @@ static class Program
 
         try
         {
-            Listen(IPAddress.Loopback, 443, tls: true, download: false);
+            Listen(IPAddress.Loopback, 443, download: false);
             for (int n = 2; n <= 28; n++)
             {
                 var ip = IPAddress.Parse($"127.0.0.{n}");
-                Listen(ip, 443, true, true);
-                Listen(ip, 8443, true, true);
+                Listen(ip, 443, true);
+                Listen(ip, 8443, true);
             }
             // ::1 is a rule IP in rules.ini: downloads there too, if this machine has IPv6 loopback.
             foreach (var port in new[] { 443, 8443 })
-                try { Listen(IPAddress.IPv6Loopback, port, true, true); }
+                try { Listen(IPAddress.IPv6Loopback, port, true); }
                 catch (SocketException e) { Console.Error.WriteLine($"RuleServer: no [::1]:{port}: {e.Message}"); }
             // 127.0.0.29: nothing. 127.0.0.30: a listener with a full accept queue drops SYNs.
             foreach (var port in new[] { 443, 8443 }) await Blackhole(new IPEndPoint(IPAddress.Parse("127.0.0.30"), port));
@@ -95,7 +95,7 @@ static class Program
         return s;
     }
 
-    static void Listen(IPAddress ip, int port, bool tls, bool download)
+    static void Listen(IPAddress ip, int port, bool download)
     {
         var l = Bind(new IPEndPoint(ip, port), SocketType.Stream, ProtocolType.Tcp);
         // 127.0.0.20 always shows a certificate for another name, so a TLS name check fails there.
@@ -108,7 +108,7 @@ static class Program
                 try { c = await l.AcceptAsync(); }
                 catch (ObjectDisposedException) { return; }
                 catch (SocketException) { continue; }
-                _ = Task.Run(() => Serve(c, ip, tls, download, fixedName));
+                _ = Task.Run(() => Serve(c, ip, download, fixedName));
             }
         });
     }
@@ -126,23 +126,20 @@ static class Program
         throw new IOException($"{ep}: the accept queue does not fill, connects would not time out");
     }
 
-    static async Task Serve(Socket sock, IPAddress local, bool tls, bool download, string? fixedName)
+    static async Task Serve(Socket sock, IPAddress local, bool download, string? fixedName)
     {
         Stream? stream = null;
         try
         {
             stream = new NetworkStream(sock, ownsSocket: true);
-            if (tls)
+            var ssl = new SslStream(stream, false);
+            stream = ssl;
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            await ssl.AuthenticateAsServerAsync((s, hello, st, ct) => ValueTask.FromResult(new SslServerAuthenticationOptions
             {
-                var ssl = new SslStream(stream, false);
-                stream = ssl;
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                await ssl.AuthenticateAsServerAsync((s, hello, st, ct) => ValueTask.FromResult(new SslServerAuthenticationOptions
-                {
-                    ServerCertificateContext = Certs.For(fixedName ?? (string.IsNullOrEmpty(hello.ServerName) ? local.ToString() : hello.ServerName)),
-                    ClientCertificateRequired = false,
-                }), null, cts.Token);
-            }
+                ServerCertificateContext = Certs.For(fixedName ?? (string.IsNullOrEmpty(hello.ServerName) ? local.ToString() : hello.ServerName)),
+                ClientCertificateRequired = false,
+            }), null, cts.Token);
             var (method, target) = await ReadRequest(stream);
             if (method == null) return;
             if (download) await SendDownload(stream);

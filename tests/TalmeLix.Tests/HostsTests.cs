@@ -134,6 +134,7 @@ public class HostsTests
     [Fact]
     public async Task Write_rules_replace_remove_clear_all_and_keep_the_newest_backups()
     {
+        Ui.RequireStubs();
         string backups = AppSettings.GetHostsBackupDirectory();
         Directory.CreateDirectory(backups);
         foreach (var old in Directory.GetFiles(backups)) File.Delete(old);

@@ -84,7 +84,7 @@ public static class Ui
     /// </summary>
     public static async Task<MainWindow> Start()
     {
-        Assert.True(File.Exists("/etc/ssl/certs/talmelix-ruleserver-ca.pem"), "run the tests inside stubs/with-stubs.sh");
+        RequireStubs();
         foreach (var box in OpenBoxes.ToList()) box.Close();
         AppSettings.DeleteConfigFile();
         AppSettings.SaveLanguage("EN");
@@ -99,6 +99,10 @@ public static class Ui
     public static PointerPressedEventArgs Press(Window window) =>
         new(window, new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), PointerType.Mouse, true), window, default, 0,
             new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None);
+
+    /// <summary>Hosts writes and the rules server are only safe and there inside stubs/with-stubs.sh.</summary>
+    public static void RequireStubs() =>
+        Assert.True(File.Exists("/etc/ssl/certs/talmelix-ruleserver-ca.pem"), "run the tests inside stubs/with-stubs.sh");
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
