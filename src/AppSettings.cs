@@ -471,9 +471,9 @@ public static class AppSettings
                 if (trimmedLine.StartsWith("[") && trimmedLine.EndsWith("]"))
                 {
                     var currentSection = trimmedLine.Substring(1, trimmedLine.Length - 2);
-                    // Section names match case-insensitively, so deleting "RuleGroup_a" also
-                    // removes "[RuleGroup_A]".
-                    inTargetSection = string.Equals(currentSection, section, StringComparison.OrdinalIgnoreCase);
+                    // Section names match case-sensitively, as group names do, so deleting
+                    // "RuleGroup_a" leaves "[RuleGroup_A]" in place.
+                    inTargetSection = string.Equals(currentSection, section, StringComparison.Ordinal);
 
                     // 不是目标节才保留
                     if (!inTargetSection)
@@ -529,7 +529,7 @@ public static class AppSettings
                 if (trimmedLine.StartsWith("[") && trimmedLine.EndsWith("]"))
                 {
                     var currentSection = trimmedLine.Substring(1, trimmedLine.Length - 2);
-                    inTargetSection = string.Equals(currentSection, section, StringComparison.OrdinalIgnoreCase);
+                    inTargetSection = string.Equals(currentSection, section, StringComparison.Ordinal);
                     continue;
                 }
                 
@@ -601,7 +601,7 @@ public static class AppSettings
                     
                     // 检查是否是目标节
                     var currentSection = trimmedLine.Substring(1, trimmedLine.Length - 2);
-                    foundSection = string.Equals(currentSection, section, StringComparison.OrdinalIgnoreCase);
+                    foundSection = string.Equals(currentSection, section, StringComparison.Ordinal);
                     // Pointing at the header itself means a section with no lines yet gets its new
                     // key inserted directly below the header.
                     lastKeyInSection = i;  // 记录节的起始位置

@@ -99,6 +99,13 @@ public class BulkTests
         Assert.True(AppSettings.DeleteRuleGroup("Work"));
         Assert.Empty(AppSettings.LoadRulesFromGroup("Work"));
         Assert.Equal(new[] { "Default" }, AppSettings.GetAllRuleGroups());
+
+        // Names that differ by case alone keep their own rules.
+        AppSettings.SaveRulesToGroup("work", new List<string> { "2" });
+        AppSettings.SaveRulesToGroup("Work", new List<string> { "3" });
+        Assert.Equal(new[] { "2" }, AppSettings.LoadRulesFromGroup("work"));
+        Assert.True(AppSettings.DeleteRuleGroup("Work"));
+        Assert.Equal(new[] { "2" }, AppSettings.LoadRulesFromGroup("work"));
     }
 
     [Fact]
