@@ -288,9 +288,10 @@ namespace JalsaVio
                             Debug.WriteLine("未找到可用的文本编辑器");
                             return;
                         }
-                        process.StartInfo.FileName = "bash";
-                        // The command runs through bash so sudo can raise the editor's rights.
-                        process.StartInfo.Arguments = $"-c \"sudo {editorCommand} {hostsFilePath}\"";
+                        // The editor runs in a new terminal window, so sudo can prompt for a
+                        // password and a terminal editor has a console.
+                        process.StartInfo.FileName = "x-terminal-emulator";
+                        process.StartInfo.Arguments = $"-e sudo {editorCommand} {hostsFilePath}";
                     }
 
                     process.StartInfo.UseShellExecute = true;

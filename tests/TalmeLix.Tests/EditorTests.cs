@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
@@ -62,6 +63,27 @@ public class EditorTests
         int before = window.Hosts_editor_window.SelectionStart;
         Ui.Click(window.SearchNextButton);
         Assert.Equal(before, window.Hosts_editor_window.SelectionStart);
+    }
+
+    [AvaloniaFact, System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public async Task The_external_editor_runs_with_sudo_in_a_terminal_window()
+    {
+        var window = await Ui.Start();
+        string bin = Directory.CreateTempSubdirectory().FullName, args = Path.Combine(bin, "args");
+        File.WriteAllText(Path.Combine(bin, "x-terminal-emulator"), $"#!/bin/sh\necho \"$@\" > {args}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "x-terminal-emulator"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Ui.Click(window.Open_Hosts_Button);
+            await TestApp.WaitUntil(() => File.Exists(args));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Matches(@"^-e sudo \S+ /etc/hosts$", File.ReadAllText(args).Trim());
     }
 
     [AvaloniaFact]
