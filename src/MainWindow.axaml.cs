@@ -460,13 +460,16 @@ public partial class MainWindow : SukiWindow
             Width = 32,
             Height = 32,
             CornerRadius = new CornerRadius(4),
-            Background = Brushes.Transparent,
             Margin = new Thickness(8, 0, 0, 0),
             Cursor = new Cursor(StandardCursorType.Hand)
         }, "CloseSearchButton");
         Grid.SetColumn(CloseSearchButton, 1);
         CloseSearchButton.PointerPressed += CloseSearchButton_PointerPressed;
         ToolTip.SetTip(CloseSearchButton, "关闭搜索列表");
+        // The transparent resting background is a style too, so the hover style can replace it.
+        var closeSearchStyle = new Style(x => x.OfType<Border>());
+        closeSearchStyle.Setters.Add(new Setter(Border.BackgroundProperty, Brushes.Transparent));
+        CloseSearchButton.Styles.Add(closeSearchStyle);
         var closeSearchHover = new Style(x => x.OfType<Border>().Class(":pointerover"));
         closeSearchHover.Setters.Add(new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x20808080)));
         CloseSearchButton.Styles.Add(closeSearchHover);

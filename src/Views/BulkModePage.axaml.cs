@@ -70,7 +70,6 @@ namespace JalsaVio.Views
                 Width = 32,
                 Height = 32,
                 CornerRadius = new CornerRadius(4),
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
                 Margin = new Thickness(8, 0, 0, 0),
                 Cursor = new Cursor(StandardCursorType.Hand),
                 Child = closeIcon
@@ -79,6 +78,11 @@ namespace JalsaVio.Views
             Grid.SetColumn(closeSearchButton, 1);
             closeSearchButton.PointerPressed += CloseSearchButton_PointerPressed;
             ToolTip.SetTip(closeSearchButton, "关闭搜索列表");
+            // The transparent resting background is a style too, so the hover style can replace it.
+            closeSearchButton.Styles.Add(new Style(x => x.OfType<Border>())
+            {
+                Setters = { new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)) }
+            });
             // The hover tint is a 0x20 alpha grey, roughly 12% opacity, so it stays faint on both
             // light and dark themes.
             closeSearchButton.Styles.Add(new Style(x => x.OfType<Border>().Class(":pointerover"))
