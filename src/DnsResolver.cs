@@ -86,8 +86,9 @@ namespace JalsaVio {
             ushort transactionId = (ushort)RandomNumberGenerator.GetInt32(0, 65535);
             byte[] header = { (byte)(transactionId >> 8), (byte)transactionId, 0x01, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             List<byte> question = new List<byte>();
-            // Each label length is written as a single byte.
-            foreach (var label in domain.Split('.')) {
+            // Each label length is written as a single byte. A trailing dot (a fully qualified
+            // name) adds no empty label.
+            foreach (var label in domain.TrimEnd('.').Split('.')) {
                 question.Add((byte)label.Length);
                 question.AddRange(Encoding.ASCII.GetBytes(label));
             }
