@@ -112,7 +112,8 @@ public partial class MainWindow : SukiWindow
         Title = "TalmeLix Hosts Editor";
         Height = 720;
         Width = 1200;
-        Icon = new WindowIcon(OpenAsset("/Assets/UHE_icon.png"));
+        using (var iconStream = OpenAsset("/Assets/UHE_icon.png"))
+            Icon = new WindowIcon(iconStream);
         BackgroundStyle = SukiBackgroundStyle.Gradient;
 
         var toastHost = new SukiToastHost();
@@ -279,9 +280,10 @@ public partial class MainWindow : SukiWindow
             Margin = new Thickness(10),
             HorizontalAlignment = HorizontalAlignment.Center
         };
+        using var logoStream = OpenAsset("/Assets/UHE_icon.png");
         AppLogo = Register(scope, new Image
         {
-            Source = new Bitmap(OpenAsset("/Assets/UHE_icon.png")),
+            Source = new Bitmap(logoStream),
             Width = 64,
             Height = 64,
             Cursor = new Cursor(StandardCursorType.Hand)
@@ -494,9 +496,10 @@ public partial class MainWindow : SukiWindow
         }, "Guide_Button");
         Grid.SetColumn(Guide_Button, 2);
         Guide_Button.PointerPressed += Guide_Clicked;
+        using var guideStream = OpenAsset("/Assets/Guide.png");
         Guide_Button.Children.Add(new Image
         {
-            Source = new Bitmap(OpenAsset("/Assets/Guide.png")),
+            Source = new Bitmap(guideStream),
             Width = 24,
             Height = 24,
             Cursor = new Cursor(StandardCursorType.Hand)
@@ -635,9 +638,10 @@ public partial class MainWindow : SukiWindow
         adHeader.Children.Add(AdCloseButton);
         adLayout.Children.Add(adHeader);
 
+        using var adStream = OpenAsset("/Assets/ad_demo_keylol_source.png");
         MyImage = Register(scope, new Image
         {
-            Source = new Bitmap(OpenAsset("/Assets/ad_demo_keylol_source.png")),
+            Source = new Bitmap(adStream),
             Cursor = new Cursor(StandardCursorType.Hand),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,

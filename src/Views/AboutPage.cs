@@ -29,9 +29,10 @@ public class AboutPage : UserControl
         AboutButton.Classes.Add("Accent");
 
         var panel = new StackPanel { Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        using var iconStream = AssetLoader.Open(new Uri("avares://TalmeLix Hosts Editor/Assets/UHE_icon.png"));
         panel.Children.Add(new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://TalmeLix Hosts Editor/Assets/UHE_icon.png"))),
+            Source = new Bitmap(iconStream),
             Width = 96,
             Height = 96
         });
