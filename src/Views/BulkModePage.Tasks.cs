@@ -102,16 +102,16 @@ public partial class BulkModePage : UserControl
     }
 
     // ==================== 模板 ====================
-    private IDataTemplate CreateSearchItemTemplate() => new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_1(_templateServices));
-    private IDataTemplate CreateSelectHeaderTemplate() => new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_2(_templateServices));
-    private IDataTemplate CreateSelectCellTemplate() => new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_3(_templateServices));
-    private IDataTemplate CreateRuleNameCellTemplate() => new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_4(_templateServices));
+    private IDataTemplate CreateSearchItemTemplate() => new FuncDataTemplate<object>((_, _) => TemplateBuilders.BuildSearchItem(_templateServices));
+    private IDataTemplate CreateSelectHeaderTemplate() => new FuncDataTemplate<object>((_, _) => TemplateBuilders.BuildSelectHeader(_templateServices));
+    private IDataTemplate CreateSelectCellTemplate() => new FuncDataTemplate<object>((_, _) => TemplateBuilders.BuildSelectCell(_templateServices));
+    private IDataTemplate CreateRuleNameCellTemplate() => new FuncDataTemplate<object>((_, _) => TemplateBuilders.BuildRuleNameCell(_templateServices));
     private IDataTemplate CreateStatusCellTemplate() => new FuncDataTemplate<object>((_, _) => BuildResultItem());
     private IDataTemplate CreateActionCellTemplate() => new FuncDataTemplate<object>((_, _) => BuildEmptyPanel());
     private IDataTemplate CreateGroupItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildGroupHeader());
 
     /// <summary>
-    /// The service provider the XamlClosure_3 builders read: the page is the root object, and its
+    /// The service provider the TemplateBuilders read: the page is the root object, and its
     /// name scope resolves ElementName bindings such as "StartBulkButton".
     /// </summary>
     private sealed class TemplateServices : IServiceProvider, IRootObjectProvider

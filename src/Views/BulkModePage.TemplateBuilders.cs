@@ -16,9 +16,9 @@ namespace JalsaVio.Views;
 
 public partial class BulkModePage : UserControl
 {
-	private partial class XamlClosure_3
+	private partial class TemplateBuilders
 	{
-		public static object Build_1(IServiceProvider serviceProvider)
+		public static Control BuildSearchItem(IServiceProvider serviceProvider)
 		{
 			StackPanel stackPanel = new StackPanel
 			{
@@ -31,7 +31,7 @@ public partial class BulkModePage : UserControl
 				Width = 32.0,
 				Height = 32.0
 			};
-			image.Bind(Image.SourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.cam(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+			image.Bind(Image.SourceProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.SearchItemIconProperty(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
 			stackPanel.Children.Add(image);
 
 			TextBlock textBlock = new TextBlock
@@ -40,7 +40,7 @@ public partial class BulkModePage : UserControl
 				FontWeight = FontWeight.SemiBold,
 				FontSize = 14.0
 			};
-			textBlock.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.cap(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+			textBlock.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.SearchItemTextProperty(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
 			// The foreground follows the "SukiText" resource, so it updates when the theme
 			// changes.
 			textBlock.Bind(TextBlock.ForegroundProperty, textBlock.GetResourceObservable("SukiText"));
@@ -49,7 +49,7 @@ public partial class BulkModePage : UserControl
 			return stackPanel;
 		}
 
-		public static object Build_2(IServiceProvider serviceProvider)
+		public static Control BuildSelectHeader(IServiceProvider serviceProvider)
 		{
 			BulkModePage? page = GetRootPage(serviceProvider);
 
@@ -68,7 +68,7 @@ public partial class BulkModePage : UserControl
 			return checkBox;
 		}
 
-		public static object Build_3(IServiceProvider serviceProvider)
+		public static Control BuildSelectCell(IServiceProvider serviceProvider)
 		{
 			BulkModePage? page = GetRootPage(serviceProvider);
 
@@ -126,7 +126,7 @@ public partial class BulkModePage : UserControl
 			return stackPanel;
 		}
 
-		public static object Build_4(IServiceProvider serviceProvider)
+		public static Control BuildRuleNameCell(IServiceProvider serviceProvider)
 		{
 			StackPanel stackPanel = new StackPanel
 			{

@@ -6,15 +6,15 @@ namespace CompiledAvaloniaXaml
 {
     /// <summary>
     /// Property infos for the compiled bindings of BulkModePage's search result template
-    /// (XamlClosure_3.Build_1): the search item's icon and text.
+    /// (BulkModePage.TemplateBuilders.BuildSearchItem): the search item's icon and text.
     /// </summary>
     internal static class XamlIlHelpers
     {
         private static IPropertyInfo? _icon;
         private static IPropertyInfo? _text;
 
-        public static IPropertyInfo cam() => _icon ??= new ClrPropertyInfo(nameof(SearchItem.Icon), o => ((SearchItem)o).Icon, null, typeof(Bitmap));
+        public static IPropertyInfo SearchItemIconProperty() => _icon ??= new ClrPropertyInfo(nameof(SearchItem.Icon), o => ((SearchItem)o).Icon, null, typeof(Bitmap));
 
-        public static IPropertyInfo cap() => _text ??= new ClrPropertyInfo(nameof(SearchItem.Text), o => ((SearchItem)o).Text, null, typeof(string));
+        public static IPropertyInfo SearchItemTextProperty() => _text ??= new ClrPropertyInfo(nameof(SearchItem.Text), o => ((SearchItem)o).Text, null, typeof(string));
     }
 }
