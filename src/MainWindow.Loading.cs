@@ -130,12 +130,11 @@ namespace JalsaVio
             } 
             else
             {
-                int _case = index;
-                switch (_case) {
+                switch (index) {
                     case 60002: //清除所有
                         Debug.WriteLine("清除所有");
-                        string test_load_language = Load_language_text("Clear_tips");                        
-                        bool result = await ShowMessageBoxAsync(test_load_language, MessageBoxType.Question);
+                        string _Clear_tips = Load_language_text("Clear_tips");                        
+                        bool result = await ShowMessageBoxAsync(_Clear_tips, MessageBoxType.Question);
                         if (result)
                         {
                          // An empty domain list with the "Clear_all" mode asks the writer to
@@ -213,24 +212,23 @@ namespace JalsaVio
                     default:
                     {
                         Debug.WriteLine(index);
-                        string _task_id = "";  // 初始化空字符串
+                        string _task_group = "";  // 初始化空字符串
 
                         // 检查各分组中是否存在当前编号的任务
-                        string _task_json_text = IniParser.ini_load("talmelix", "Group");
+                        string _group_list_text = IniParser.ini_load("talmelix", "Group");
                         // "Group" holds a comma list of section names. "-" and blank items are
                         // separators and are skipped.
-                        string[] _tasks = _task_json_text.Split(',');
+                        string[] _group_sections = _group_list_text.Split(',');
                         string _task_load_text = null;
                         string _index_str = index.ToString();
-                        foreach (string _task in _tasks)
+                        foreach (string section_task in _group_sections)
                         {
-                            if (_task.Trim() == "-" || _task.Trim() == "")
+                            if (section_task.Trim() == "-" || section_task.Trim() == "")
                             {
                                 continue;
                             }
 
                             // 构造要读取的 section 和 key
-                            string section_task = _task;
                             // Keys carry the menu index as a prefix, e.g. index 12 reads
                             // "12.name", "12.ip" and so on.
                             string key_name = $"{_index_str}.name";
@@ -244,13 +242,12 @@ namespace JalsaVio
                             string key_guide = $"{_index_str}.guide";
                             string key_dltest = $"{_index_str}.dltest";
 
-                            string task_name_tmp = IniParser.ini_load(section_task, key_name);
+                            string task_name = IniParser.ini_load(section_task, key_name);
                             // The first section with a non-empty name for this index wins, and
                             // later sections are not searched. An empty name means the index is
                             // not in that section.
-                            if (!string.IsNullOrEmpty(task_name_tmp))
+                            if (!string.IsNullOrEmpty(task_name))
                             {
-                                string task_name = task_name_tmp;
                                 string task_name_zh = IniParser.ini_load(section_task, key_name_zh) ?? "";
                                 string task_ip = IniParser.ini_load(section_task, key_ip) ?? "";
                                 string task_domain = IniParser.ini_load(section_task, key_domain) ?? "";
@@ -276,7 +273,7 @@ namespace JalsaVio
                                     task_dltest
                                 });
 
-                                _task_id = section_task;
+                                _task_group = section_task;
                                 break;
                             }
                         }
@@ -296,9 +293,9 @@ namespace JalsaVio
                                 }
                                 else
                                 {
-                                    string[] part_3 = _task_load_text.Split('|');
-                                    string task_name = part_3[0];
-                                    if (language_.language == "ZH" && part_3.Length > 1) task_name = part_3[1];
+                                    string[] parts = _task_load_text.Split('|');
+                                    string task_name = parts[0];
+                                    if (language_.language == "ZH" && parts.Length > 1) task_name = parts[1];
                                     SearchItem _task_SearchItem_new = new SearchItem
                                     {
                                         Text = task_name,
@@ -314,8 +311,8 @@ namespace JalsaVio
                                 // The region database is read from the app folder and opened for
                                 // each rule selection. Content caching loads the whole file into
                                 // memory.
-                                string mmddb_path = System.IO.Path.Combine(AppContext.BaseDirectory, "ip2region.xdb");
-                                IpLocationService ip2regionService = new IpLocationService(mmddb_path, CachePolicy.Content);
+                                string xdb_path = System.IO.Path.Combine(AppContext.BaseDirectory, "ip2region.xdb");
+                                IpLocationService ip2regionService = new IpLocationService(xdb_path, CachePolicy.Content);
                                 // These are reset first so values from the previously chosen rule
                                 // don't carry over when this rule leaves a field empty.
                                 rules_.port = "";
@@ -326,7 +323,7 @@ namespace JalsaVio
                                 // The joined text always splits into at least ten parts, so
                                 // indices 0 to 9 are present.
                                 string[] parts = _task_load_text.Split('|');
-                                (_currentRuleGroup, _currentRuleRaw) = (_task_id, _task_load_text);
+                                (_currentRuleGroup, _currentRuleRaw) = (_task_group, _task_load_text);
                                 Debug.WriteLine(parts.Length);
                                 rules_.port = parts[6];
                                 if (parts.Length > 7)
@@ -418,13 +415,13 @@ namespace JalsaVio
                                     Domains.Add(new Domain_ { Domain = _domain_i });
                                 }
                                 // 左边图标
-                                string icon_str = IniParser.ini_load(_task_id, "ICO_B");
+                                string icon_str = IniParser.ini_load(_task_group, "ICO_B");
                                 // The rule's left icon is stored in its section as a hex string
                                 // under ICO_B.
                                 CurrentRuleIcon.Source = CreateImageFromHex(icon_str);
                                 if (language_.language == "ZH")
                                 {
-                                    CurrentRuleTitle.Text = _task_id + " - " + parts[1];
+                                    CurrentRuleTitle.Text = _task_group + " - " + parts[1];
                                     CurrentRulePanel.IsVisible = true;
                                         Tips_Text.Text = parts[5];
                                         // A "!" in the tip marks a warning shown in red.
@@ -437,7 +434,7 @@ namespace JalsaVio
                                             Tips_Text.ClearValue(TextBlock.ForegroundProperty);
                                         }
                                     } else {
-                                        CurrentRuleTitle.Text = _task_id + " - " + parts[0];
+                                        CurrentRuleTitle.Text = _task_group + " - " + parts[0];
                                         CurrentRulePanel.IsVisible = true;
                                         Tips_Text.Text = parts[4];
                                         if (parts[4].Contains("!"))
@@ -471,8 +468,7 @@ namespace JalsaVio
                 {
                     // Reading the hosts file can fail on permissions or locking; the catch below
                     // handles this.
-                    string Read_Hosts_1 = await File.ReadAllTextAsync(filePath);
-                    Hosts_editor_window.Text = Read_Hosts_1;
+                    Hosts_editor_window.Text = await File.ReadAllTextAsync(filePath);
                     Hosts_editor_window.IsVisible = true;
                     Hosts_editor_window.KeyDown -= Hosts_editor_window_KeyDown;
                     Hosts_editor_window.KeyDown += Hosts_editor_window_KeyDown;
@@ -481,10 +477,10 @@ namespace JalsaVio
                 catch (Exception ex)
                 {
                     // 切换到UI线程并显示错误信息
-                    string _Load_Failed_1 = language_.language == "ZH" ? "读取hosts文件时发生错误" : "An error occurred when loading the hosts file";
+                    string _Load_Failed = language_.language == "ZH" ? "读取hosts文件时发生错误" : "An error occurred when loading the hosts file";
                     await Dispatcher.UIThread.InvokeAsync(async () =>
                     {
-                        await ShowMessageBoxAsync($"{_Load_Failed_1}\n{ex.Message}", MessageBoxType.Error);
+                        await ShowMessageBoxAsync($"{_Load_Failed}\n{ex.Message}", MessageBoxType.Error);
                     });
                     Debug.WriteLine($"读取hosts文件失败: {ex.Message}");
                     // After a failed load, the normal view is restored so a blank editor is not

@@ -49,14 +49,14 @@ namespace JalsaVio
         /// </summary>
         private async Task check_ip2region()
         {
-            string mmddb_path = Path.Combine(AppContext.BaseDirectory, "ip2region.xdb");
+            string xdb_path = Path.Combine(AppContext.BaseDirectory, "ip2region.xdb");
             try
             {
-                new IpLocationService(mmddb_path, CachePolicy.Content).GetLocationByIp("127.0.0.1");
+                new IpLocationService(xdb_path, CachePolicy.Content).GetLocationByIp("127.0.0.1");
             }
             catch (Exception ex)
             {
-                string ip2region_error = $"IP归属地数据库读取失败,请重新安装!\nFailed to load the IP region database, please reinstall!\n{mmddb_path}\n{ex.Message}";
+                string ip2region_error = $"IP归属地数据库读取失败,请重新安装!\nFailed to load the IP region database, please reinstall!\n{xdb_path}\n{ex.Message}";
                 await ShowMessageBoxAsync(ip2region_error, MessageBoxType.Error);
                 Environment.Exit(0);
             }
