@@ -122,7 +122,7 @@ namespace JalsaVio
                     await ShowMessageBoxAsync($"{Load_language_text("Automate_Failed")}\n{result.Message}", MessageBoxType.Error);
                     return;
                 }
-                if (await Utils.Wrrite_Hosts(result.BestIP, result.Domains, true, ""))
+                if (await Utils.Write_Hosts(result.BestIP, result.Domains, true, ""))
                     ShowToast(isZH ? "成功" : "Success", string.Format(Load_language_text("Automate_Complete"), result.BestIP, result.Latency), false, 5);
                 else
                     await ShowWriteFailedDialogAsync(isZH ? "错误" : "Error", Load_language_text("Write_Failed"), result.BestIP, result.Domains);
@@ -146,7 +146,7 @@ namespace JalsaVio
                 ShowToast(isZH ? "警告" : "Warning", Load_language_text("NoSelectHosts"), true, 3);
                 return;
             }
-            if (await Utils.Wrrite_Hosts("", domains, false, ""))
+            if (await Utils.Write_Hosts("", domains, false, ""))
                 ShowToast(isZH ? "成功" : "Success", Load_language_text("Clean_Complete"));
             else
                 await ShowMessageBoxAsync(Load_language_text("Write_Failed"), MessageBoxType.Error);

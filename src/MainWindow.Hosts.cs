@@ -80,7 +80,7 @@ namespace JalsaVio
                         // nothing.
                         if (domainList.Length == 0) { Debug.WriteLine("域名列表为空，无法写入。"); return; }
 
-                        bool sslwriteOk = await Utils.Wrrite_Hosts(selectedNetworkData.IP, domainList, true, "");
+                        bool sslwriteOk = await Utils.Write_Hosts(selectedNetworkData.IP, domainList, true, "");
                         if (sslwriteOk)
                         {
                             string Write_Complete = Load_language_text("Write_Complete");
@@ -126,7 +126,7 @@ namespace JalsaVio
 
                     if (fallbackDomainList.Length == 0) { Debug.WriteLine("域名列表为空，无法写入。"); return; }
 
-                    bool writeOk = await Utils.Wrrite_Hosts(fallbackNetworkData.IP, fallbackDomainList, true, "");
+                    bool writeOk = await Utils.Write_Hosts(fallbackNetworkData.IP, fallbackDomainList, true, "");
                     if (writeOk)
                     {
                         string Write_Complete = Load_language_text("Write_Complete");

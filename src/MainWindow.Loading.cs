@@ -139,7 +139,7 @@ namespace JalsaVio
                         {
                          // An empty domain list with the "Clear_all" mode asks the writer to
                          // remove all entries.
-                         bool isSuccess = await Utils.Wrrite_Hosts("", Array.Empty<string>(), false, "Clear_all");
+                         bool isSuccess = await Utils.Write_Hosts("", Array.Empty<string>(), false, "Clear_all");
                          Debug.WriteLine($"清除所有:YES");
                          if (isSuccess)
                              {

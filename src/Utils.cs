@@ -84,7 +84,7 @@ namespace JalsaVio
         /// 写 hosts：add 时先删除这些域名旧的 #UHE 行再追加 "ip domain #UHE"；add=false 删除这些域名的
         /// #UHE 行；mode "Clear_all" 删除全部 #UHE 行。先按设置备份。失败返回 false。
         /// </summary>
-        public static async Task<bool> Wrrite_Hosts(string ip, string[] domains, bool add, string mode)
+        public static async Task<bool> Write_Hosts(string ip, string[] domains, bool add, string mode)
         {
             try
             {

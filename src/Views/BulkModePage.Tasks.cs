@@ -348,7 +348,7 @@ public partial class BulkModePage : UserControl
             await writeLock.WaitAsync();
             try
             {
-                bool written = await Utils.Wrrite_Hosts(result.BestIP, result.Domains, true, "");
+                bool written = await Utils.Write_Hosts(result.BestIP, result.Domains, true, "");
                 task.Status = written ? "完成" : "失败";
                 task.StatusDetails = written ? result.BestIP : LanguageStrings.Get(language_.language, "Write_Failed");
                 task.LatencyV = result.Latency;

@@ -356,9 +356,9 @@ public partial class SettingsPage : UserControl
             
             if (result)
             {
-                // An empty host, an empty list and the "Clear_all" mode ask Utils.Wrrite_Hosts to
+                // An empty host, an empty list and the "Clear_all" mode ask Utils.Write_Hosts to
                 // remove the rules this tool added.
-                bool writeOk = await Utils.Wrrite_Hosts("", new string[0], false, "Clear_all");
+                bool writeOk = await Utils.Write_Hosts("", new string[0], false, "Clear_all");
                 
                 if (writeOk)
                 {

@@ -142,21 +142,21 @@ public class HostsTests
         AppSettings.SaveBackupRetentionCount(10);
         SetHosts(Other, "127.0.0.9 a.example #UHE", "127.0.0.9 b.example #UHE", "127.0.0.8 A.EXAMPLE");
 
-        Assert.True(await Utils.Wrrite_Hosts("127.0.0.2", new[] { "a.example", " ", "c.example" }, true, ""));
+        Assert.True(await Utils.Write_Hosts("127.0.0.2", new[] { "a.example", " ", "c.example" }, true, ""));
         Assert.Equal(new[] { Other, "127.0.0.9 b.example #UHE", "127.0.0.8 A.EXAMPLE", "127.0.0.2 a.example #UHE", "127.0.0.2 c.example #UHE" }, HostsLines());
         var kept = Directory.GetFiles(backups).Select(Path.GetFileName).ToArray();
         Assert.Equal(10, kept.Length);
         Assert.DoesNotContain("hosts_20000101_000000_000.bak", kept);
 
-        Assert.True(await Utils.Wrrite_Hosts("", new[] { "b.example" }, false, ""));
+        Assert.True(await Utils.Write_Hosts("", new[] { "b.example" }, false, ""));
         Assert.Equal(new[] { Other, "127.0.0.8 A.EXAMPLE", "127.0.0.2 a.example #UHE", "127.0.0.2 c.example #UHE" }, HostsLines());
-        Assert.True(await Utils.Wrrite_Hosts("", Array.Empty<string>(), false, "Clear_all"));
+        Assert.True(await Utils.Write_Hosts("", Array.Empty<string>(), false, "Clear_all"));
         Assert.Equal(new[] { Other, "127.0.0.8 A.EXAMPLE" }, HostsLines());
 
         AppSettings.SaveAutoBackupHosts(false);
         using (new ReadOnlyHosts())
         {
-            Assert.False(await Utils.Wrrite_Hosts("127.0.0.2", new[] { "a.example" }, true, ""));
+            Assert.False(await Utils.Write_Hosts("127.0.0.2", new[] { "a.example" }, true, ""));
         }
         Assert.Equal(10, Directory.GetFiles(backups).Length);
         AppSettings.DeleteConfigFile();
