@@ -28,17 +28,17 @@ namespace JalsaVio
                 if (rules_.ssl != "")
                 {
                     // 使用 Dispatcher 获取网络数据
-                    NetworkData check_network_json = await Dispatcher.UIThread.InvokeAsync(GetSelectedNetworkSafe);
+                    NetworkData selected_network = await Dispatcher.UIThread.InvokeAsync(GetSelectedNetworkSafe);
                     // Only the selected network's IP is checked against the certificate, not the
                     // IP passed in; with nothing selected the method stops before anything is
                     // copied.
-                    if (check_network_json == null)
+                    if (selected_network == null)
                     {
                         await Dispatcher.UIThread.InvokeAsync(async () => { await ShowMessageBoxAsync(Load_language_text("NoSelectIP"), MessageBoxType.Error); });
                         Debug.WriteLine("未选择有效的网络数据。");
                         return; // 如果没有 IP，直接返回
                     }
-                    else if (!SSL_CHECK_(check_network_json.IP, rules_.ssl, "443"))
+                    else if (!SSL_CHECK_(selected_network.IP, rules_.ssl, "443"))
                     {
 
                         Debug.WriteLine("SSL证书检测失败，无法应用。");

@@ -86,15 +86,15 @@ public class BulkProcessService
             if (!string.IsNullOrEmpty(rules.ssl))
             {
                 // 取前20个IP进行SSL验证
-                var top10Ips = validIps.Take(20).ToList();
+                var top20Ips = validIps.Take(20).ToList();
 
-                int sslTotal = top10Ips.Count;
+                int sslTotal = top20Ips.Count;
                 int sslProcessed = 0;
 
                 // SSL校验（并行执行）
                 progress?.Report(new ProgressInfo(60, $"SSL验证 (0/{sslTotal})"));
 
-                var sslCheckTasks = top10Ips.Select(async item =>
+                var sslCheckTasks = top20Ips.Select(async item =>
                 {
                     if (cancellationToken.IsCancellationRequested)
                         return (item, isValid: false);

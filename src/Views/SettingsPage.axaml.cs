@@ -153,12 +153,12 @@ public partial class SettingsPage : UserControl
         _isInitializing = true;
         try
         {
-            int t = ThemeComboBox.SelectedIndex;
+            int themeIdx = ThemeComboBox.SelectedIndex;
             // The item Content was just replaced, but a closed ComboBox can keep showing the old
             // text. Clearing the selection and restoring it makes the box render the newly
             // translated item.
             ThemeComboBox.SelectedIndex = -1;
-            ThemeComboBox.SelectedIndex = t;
+            ThemeComboBox.SelectedIndex = themeIdx;
             
             int iconSizeIdx = MenuIconSizeComboBox.SelectedIndex;
             MenuIconSizeComboBox.SelectedIndex = -1;
