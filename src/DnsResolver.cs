@@ -247,8 +247,7 @@ namespace JalsaVio {
                     throw new ArgumentException("Unsupported Get_Type", nameof(Get_Type));
                 }
                 System.Diagnostics.Debug.WriteLine(System.Text.Encoding.UTF8.GetString(jsonResponse));
-                IPAddress[] ipAddresses = ParseDoHResponse(System.Text.Encoding.UTF8.GetString(jsonResponse)) ;
-                return ipAddresses;
+                return ParseDoHResponse(System.Text.Encoding.UTF8.GetString(jsonResponse));
             }
             catch {
                 return Array.Empty<IPAddress>();

@@ -247,7 +247,7 @@ namespace JalsaVio
         private void OnMainWindowTextInput(object? sender, TextInputEventArgs e)
         {
             // Typing inside any text box is left alone; only typing elsewhere starts a search.
-            if (e.Source is Avalonia.Input.IInputElement inputElement && inputElement is TextBox)
+            if (e.Source is TextBox)
             {
                 return;
             }
