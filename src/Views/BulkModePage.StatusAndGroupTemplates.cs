@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using JalsaVio.Converters;
 namespace JalsaVio.Views;
 
@@ -43,7 +42,7 @@ public partial class BulkModePage : UserControl
         var statusText = new TextBlock
         {
             FontSize = 12,
-            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
+            Foreground = Brushes.White
         };
         statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
         statusBorder.Child = statusText;
@@ -51,7 +50,7 @@ public partial class BulkModePage : UserControl
         var detailsText = new TextBlock
         {
             FontSize = 11,
-            Foreground = new ImmutableSolidColorBrush(0xFF808080),
+            Foreground = Brushes.Gray,
             Margin = new Thickness(6, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -100,7 +99,7 @@ public partial class BulkModePage : UserControl
         // and clicks between the text still reach GroupItem_PointerPressed.
         var panel = new Panel
         {
-            Background = new ImmutableSolidColorBrush(0x00FFFFFF)
+            Background = Brushes.Transparent
         };
         panel.PointerPressed += GroupItem_PointerPressed;
 

@@ -91,7 +91,7 @@ public partial class BulkModePage : UserControl
 
 			Border deleteBorder = new Border
 			{
-				Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+				Background = Brushes.Transparent,
 				Width = 24.0,
 				Height = 24.0,
 				Cursor = new Cursor(StandardCursorType.Hand)

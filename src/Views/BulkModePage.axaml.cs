@@ -81,7 +81,7 @@ namespace JalsaVio.Views
             // The transparent resting background is a style too, so the hover style can replace it.
             closeSearchButton.Styles.Add(new Style(x => x.OfType<Border>())
             {
-                Setters = { new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)) }
+                Setters = { new Setter(Border.BackgroundProperty, Brushes.Transparent) }
             });
             // The hover tint is a 0x20 alpha grey, roughly 12% opacity, so it stays faint on both
             // light and dark themes.
@@ -122,7 +122,7 @@ namespace JalsaVio.Views
             var taskArea = new Grid
             {
                 RowDefinitions = new RowDefinitions("Auto,*"),
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu)
+                Background = Brushes.Transparent
             };
             Grid.SetRow(taskArea, 2);
             taskArea.PointerPressed += TaskArea_PointerPressed;
@@ -282,7 +282,7 @@ namespace JalsaVio.Views
                 Text = "",
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Foreground = new ImmutableSolidColorBrush(0xFF808080u)
+                Foreground = Brushes.Gray
             };
             RegisterName(nameScope, statusText, "StatusText");
             Grid.SetColumn(statusText, 1);
