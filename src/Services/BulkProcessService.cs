@@ -16,7 +16,7 @@ namespace JalsaVio.Services;
 /// </summary>
 public class BulkProcessService
 {
-    #region 新增批量处理专用方法（无外层并行）
+    #region 批量处理专用方法（无外层并行）
     /// <summary>
     /// 批量处理规则（阶段1：延迟检测 + SSL校验）
     /// 如果需要测速，会返回 NEED_SPEED_TEST 标记
